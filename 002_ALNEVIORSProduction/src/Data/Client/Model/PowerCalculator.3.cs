@@ -1,0 +1,246 @@
+using Deedle;
+using ALNEVIO.RSProduction.Data.Client.Model;
+using ALNEVIO.RSProduction.Framework.Collections;
+using ALNEVIO.RSProduction.Framework.Data.Model;
+using ALNEVIO.RSProduction.Framework.Infrastructure;
+using ALNEVIO.RSProduction.Framework.Services;
+using ALNEVIO.RSProduction.Framework.Utils;
+using Library.DataProxy;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ALNEVIO.RSProduction.Data.Client.Model
+{
+    /// <summary>
+    /// Denna klass summerar produktion och förbrukning för angivna objekt.
+    /// Detta görs med hämtat serier och lägger ihop dessa till en summerad serie som därefter resamplas till angivet tidsgloppsintervall.
+    /// Aggregatfunktionen som används är att ta medelvärdet av alla värden som ingår i ett tidsgloppintervall respektive tidsperiod.
+    /// 
+    /// Således måste man var uppmärksam på att om tidsgloppintervallet är 5 minuter blir summeringen, syftandes till att maxeffekten och medelvärdet av hämtade serier ska summeras, en annan typ av summering än äpplen och päron.
+    /// När effekten beräknas för en anläggning i formen
+    /// "Anläggning1"/SmartMeter1/Import/pExpActTot plussas produktionen från nätet för en viss mätpunkt (SmartMeter1) på
+    /// med högsta A-topp (maxeffekten) under ett tidsgloppintervall.
+    /// Observera att detta värde endast är den högsta produktionen under *5 minuter* och således inte maxvärdet under hela intervallet.
+    /// 
+    /// Om då supervisor har angett en tidsperiod på tre timmar och ett tidsgloppintervall på 5 minuter sker entropi i systemet.
+    /// Denna entropi måste man vara uppmärksam på.
+    /// 
+    /// Detta innebär att maxeffekten i en anläggning visar "total maxeffekt i 5 minuters snittet" och inte summa maxeffekt under hela tiden som eleverna har arbetat med.
+    /// Samma sak gäller alltså förbrukning (VÄXEL_1I1/SmartMeter2/Export/pImpActTot).
+    /// </summary>
+    public partial class PowerCalculator : IPowerCalculator
+    {
+        /// <summary>
+        /// Metoden h€mtar data från server och deserialiserar denna.
+        /// </summary>
+        /// <param name="query">
+        /// Exempelsträng för query:
+        /// workbench.load('/Anläggningarna/FMP_10_1H1/SmartMeter1/Export/pExpActTot').range(gt(2016-31-10T07:08:28.618Z), lt(now));
+        /// /Anläggningarna/*/SmartMeter1/Export/pExpActTot
+        /// /GA/Anläggningarna/Peak_IE_7.TG25_01_4Q1/SmartMeter1/Import/pImpActTot
+        /// %2FGA%2FAnläggningarna%2FPeak_BK_8.TG25L_01_7Q1%2FSmartMeter1%2FImport.ng6%2FpImpActTot';
+        /// </param>
+        private List<DataLogResult> LoadAndDeserializeData(string query)
+        {
+            // Wait blocks the calling thread until the server answers; if the call fails, the
+            // exception arrives wrapped in an AggregateException.
+            var t = ioMetricClient.GetMeasuresByQuery(query);
+            t.Wait();
+
+            dynamic d = JsonConvert.DeserializeObject(t.Result);
+
+            // When the answer deserializes to null, an empty list is returned instead of null.
+            if (d == null)
+                return new List<DataLogResult>();
+
+            var tmpResult = new List<DataLogResult>();
+
+            foreach (var res in d)
+            {
+                var tmpTags = new Dictionary<string, string>();
+
+                foreach (var tag in res.tags)
+                    tmpTags.Add(tag.Name, tag.Value.ToString());
+
+                var tmpValues = new List<DataLogValue>();
+
+                foreach (var value in res.values)
+                    tmpValues.Add(new DataLogValue(value.time.Value.ToLocalTime(), value.value.Value));
+
+                tmpResult.Add(new DataLogResult(tmpTags, tmpValues));
+            }
+
+            return tmpResult;
+        }
+
+        /// <summary>
+        /// Metoden summerar alla kolumner i angiven serie
+        /// </summary>
+        /// <param name="frame">Rådatan som utgörs av mätpunkt</param>
+        /// <returns>En serie bestående av summerade värden</returns>
+        private Series<DateTime, double> SumColumns(Frame<DateTime, int> frame)
+        {
+            var keys = frame.RowKeys;
+            var dataLogValues = new List<DataLogValue>();
+
+            foreach (var key in keys)
+            {
+                // Every cell in the frame must convert to double, which holds because missing
+                // cells were filled with 0.0 before this call.
+                var row = frame.GetRow<double>(key);
+                dataLogValues.Add(new DataLogValue(key, row.Sum()));
+            }
+
+            return CreateTimeSerie(dataLogValues);
+        }
+
+        /// <summary>
+        /// Metoden beräknar och förbereder laddad data för konsumtion av klienter presentation.
+        /// </summary>
+        private void CalculateAndPrepareEnergyData(DateTime start, DateTime end, TimeSpan period)
+        {
+            /* DATA CALCULATION PHASE */
+            double totalCost = 0, totalEmission = 0, totalAmountProduced = 0, totalMaxwatt = 0;
+            Series<DateTime, double> cumulatedProduction = null, cumulatedWatts = null;
+
+            //För varje producentenhet summeras data och förutsatt att det finns data beräknas nödvändiga data
+            var group = powerSourceData.GroupBy(x => x.ProducingUnit);
+
+            foreach (var elem in group)
+            {
+                var producingUnitList = new List<Series<DateTime, double>>();
+                var kwattHourList = new List<Series<DateTime, double>>();
+
+                foreach (var collectedData in elem)
+                {
+                    // Empty series are skipped so the frame only gets columns that hold data.
+                    if (collectedData.KiloWattHourValues.Count > 0)
+                        producingUnitList.Add(CreateTimeSerie(collectedData.KiloWattHourValues));
+
+                    // Watt series go into kwattHourList and kWh series into producingUnitList;
+                    // below, each list is paired with the matching total, so the two must not be
+                    // swapped.
+                    if (collectedData.WattValues.Count > 0)
+                        kwattHourList.Add(CreateTimeSerie(collectedData.WattValues));
+                }
+
+                // FillMissing(0.0) makes every timestamp seen in any series of the unit count as
+                // zero in the other series, so the row sums in SumColumns are taken over every
+                // timestamp.
+                var noMissingValuesKwattHourFrame = Frame.FromColumns(producingUnitList).FillMissing(0.0);
+                var noMissingValuesWattFrame = Frame.FromColumns(kwattHourList).FillMissing(0.0);
+
+                // Summamerar alla värden och sätter in dem i en serie
+                var totalKwattHourValuesSerie = SumColumns(noMissingValuesKwattHourFrame);
+                var totalWattHourValuesSerie = SumColumns(noMissingValuesWattFrame);
+
+                var calculatedPriceEnergy = Frame.CreateEmpty<DateTime, int>();
+                var totalPriceEnergySerie = new Series<DateTime, double>(new DateTime[0], new double[0]);
+
+                var calculatedEmissionEnergy = Frame.CreateEmpty<DateTime, int>();
+                var totalEmissionEnergySerie = new Series<DateTime, double>(new DateTime[0], new double[0]);
+
+                // Beräkning av kostnad för energi. Firstinstant=current, lastvalue=last value of frame to first
+                try
+                {
+                    // Backward fill gives each row without a price the next later price in the
+                    // series, and the second fill covers rows after the last price. If the frame
+                    // build fails, the total cost for this unit is the sum of an empty series.
+                    calculatedPriceEnergy = Frame.FromColumns(new List<Series<DateTime, double>>()
+                        {
+                            totalKwattHourValuesSerie,
+                            priceSerie
+                        })
+                        .FillMissing(Direction.Backward)
+                        .FillMissing(lastPriceBeforeWindow);
+                    // Both columns come from the same frame, so the product is aligned row by row;
+                    // a row keeps the reading's own price, or the next later price, or
+                    // lastPriceBeforeWindow if no later price exists. Example: 2 kWh at price 0.5
+                    // gives 1.0.
+                    totalPriceEnergySerie = calculatedPriceEnergy.GetColumn<double>(0)*calculatedPriceEnergy.GetColumn<double>(1);
+                }
+                catch (Exception e)
+                {
+                    log.UnhandledException(e, "CalculateAndPrepareEnergyData");
+                }
+
+                // Beräkning av koldioxidutsläpp för energi
+                try
+                {
+                    // If this fails, the error is logged and the unit's total CO2e becomes the sum
+                    // of an empty series.
+                    calculatedEmissionEnergy = Frame.FromColumns(new List<Series<DateTime, double>>() {totalKwattHourValuesSerie, co2efactorsSerie})
+                                                    .FillMissing(Direction.Backward)
+                                                    .FillMissing(lastEmissonBeforeWindow);
+                    // Same alignment as for price: each reading is multiplied by the emission
+                    // factor in force for its row, for example 2 kWh with a factor of 0.1 gives
+                    // 0.2 CO2e.
+                    totalEmissionEnergySerie = calculatedEmissionEnergy.GetColumn<double>(0) * calculatedEmissionEnergy.GetColumn<double>(1);
+                }
+                catch (Exception e)
+                {
+                    log.UnhandledException(e, "CalculateAndPrepareEnergyData");
+                }
+
+                var producerUnitPowerData = new ProducingUnitPowerData
+                    {
+                        ProducingUnit = elem.Key,
+                        MaxWatt = Math.Round(elem.Select(x => x.MaxWatt).Sum(), 2),
+                        KiloWattHourValues = ConvertToDataLogList(totalKwattHourValuesSerie),
+                        WattValues = ConvertToDataLogList(totalWattHourValuesSerie),
+                        KiloWattHourValuesPerHour = ConvertToDataLogList(ResampleToTimePeriod2(totalKwattHourValuesSerie, TimeSpan.FromHours(1), Lookup.ExactOrSmaller)),
+                        TotalkWh = Math.Round(totalKwattHourValuesSerie.Sum(), 2),
+                        TotalCost = Math.Round(totalPriceEnergySerie.Sum(), 2),
+                        TotalCO2e = Math.Round(totalEmissionEnergySerie.Sum(),2)
+                    };
+
+                data.ProducingUnitData.Add(producerUnitPowerData);
+
+                // The overall totals are sums of the values already rounded per unit, so they can
+                // differ slightly from rounding the sum of the raw data.
+                totalAmountProduced += producerUnitPowerData.TotalkWh;
+                totalCost += producerUnitPowerData.TotalCost;
+                totalEmission += producerUnitPowerData.TotalCO2e;
+
+                if (cumulatedProduction == null)
+                    cumulatedProduction = totalKwattHourValuesSerie;
+                else
+                    cumulatedProduction = cumulatedProduction + totalKwattHourValuesSerie;
+
+                if(cumulatedWatts == null)
+                    cumulatedWatts = totalWattHourValuesSerie;
+                else
+                    cumulatedWatts = cumulatedWatts + totalWattHourValuesSerie;
+            }
+
+            // Sorting by caption only happens after all units have been added, so the order of the
+            // grouping does not affect the result.
+            data.ProducingUnitData = data.ProducingUnitData.OrderBy(x => x.ProducingUnit.Caption).ToList();
+
+            if (data.ProducingUnitData.Count > 0)
+            {
+                // cumulatedWatts is non-null here, because a unit is always added to
+                // ProducingUnitData in the loop when this branch runs.
+                var tmpMaxWatt = cumulatedWatts.Max();
+                var maxWatt = data.ProducingUnitData.Max(x => x.MaxWatt);
+
+                data.TotalWattHourValues = ConvertToDataLogList(cumulatedProduction);
+                data.TotalWattHourValuesPerHour = ConvertToDataLogList(ResampleToTimePeriod2(cumulatedProduction,
+                    TimeSpan.FromHours(1), Lookup.ExactOrSmaller));
+                data.TotalCO2e = totalEmission;
+                data.TotalCost = totalCost;
+                data.TotalkWh = totalAmountProduced;
+                data.TotalWattValues = ConvertToDataLogList(cumulatedWatts);
+                // The overall peak is the larger of two values: the highest summed watt value at
+                // one instant, and the largest MaxWatt of any single unit. It is rounded to a
+                // whole number, while unit values keep two decimals.
+                data.TotalMaxWatt = Math.Round(Math.Max(tmpMaxWatt, maxWatt)); ;
+            }
+
+        }
+
+    }
+}

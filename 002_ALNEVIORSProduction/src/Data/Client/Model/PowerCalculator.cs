@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ALNEVIO.RSProduction.Framework.Infrastructure;
+using ALNEVIO.RSProduction.Framework.UI.Model;
+using ALNEVIO.RSProduction.Framework.Collections;
+using Deedle;
+
+namespace ALNEVIO.RSProduction.Data.Client.Model
+{
+    public partial class PowerCalculator : IPowerCalculator
+    {
+        private void LoadEmissionData(DateTime startDate, DateTime endDate, TimeSpan groupByPeriod)
+        {
+            try
+            {
+                if (((dynamic)environment.Settings).EnergySettings.EmissionLocation == null)
+                    return;
+
+                string country = ((dynamic)environment.Settings).EnergySettings.EmissionLocation.CountryName;
+                // Backslashes are doubled before quotes are escaped, so the name cannot end the
+                // Flux string literal early; reversing the order would double the backslash added
+                // before each quote.
+                country = (country ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
+
+                // The range is widened by one hour on each side so readings just outside the
+                // period are still fetched.
+                string emissionDataQuery = $@"from(bucket: ""RSProductionEnergyCommon"")
+|> range(start: {GetUTCString(startDate.AddHours(-1))}, stop: {GetUTCString(endDate.AddHours(1))})
+|> filter(fn: (r) => r._measurement == ""CO2e"")
+|> filter(fn: (r) => r._field == ""Data"")
+|> filter(fn: (r) => r.CountryName == ""{country}"")";
+
+                List<DataLogResult> emissionLogList = LoadAndDeserializeData(emissionDataQuery);
+
+                // Gets only the newest reading in the daysToLookBack days before startDate; stop
+                // is exclusive, so a reading exactly at startDate is left to the main query.
+                string lastValueQuery = $@"from(bucket: ""RSProductionEnergyCommon"")
+|> range(start: {GetUTCString(startDate.AddDays(-daysToLookBack))}, stop: {GetUTCString(startDate)})
+|> filter(fn: (r) => r._measurement == ""CO2e"")
+|> filter(fn: (r) => r._field == ""Data"")
+|> filter(fn: (r) => r.CountryName == ""{country}"")|> last()";
+
+                DataLogResult lastEmissionResult = LoadAndDeserializeData(lastValueQuery).FirstOrDefault();
+                
+                // With no earlier reading the value before the period is 0.
+                if (lastEmissionResult != null && lastEmissionResult.Values.Count() > 0)
+                    lastEmissonBeforeWindow = lastEmissionResult.Values.FirstOrDefault().Value;
+                else
+                    lastEmissonBeforeWindow = 0;
+
+                if (emissionLogList.Count > 0)
+                {
+                    //If the last mesured emission value is soon than end date use that one
+                    if (emissionLogList[0].Values.Last().Time < endDate)
+                    {
+                        List<DataLogValue> valueList = new List<DataLogValue>(emissionLogList[0].Values);
+
+                        valueList.Add(new DataLogValue(endDate, emissionLogList[0].Values.Last().Value));
+
+                        // Only the first result table is used; other tables for the same country
+                        // are ignored.
+                        co2efactorsSerie = ResampleToTimePeriod(CreateTimeSerie(valueList), groupByPeriod, Lookup.ExactOrSmaller);
+                    }
+                    else
+                        co2efactorsSerie = ResampleToTimePeriod(CreateTimeSerie(emissionLogList[0].Values), groupByPeriod, Lookup.ExactOrSmaller);
+                }
+                else
+                    co2efactorsSerie = ResampleToTimePeriod(CreateTimeSerie(CreateEmptyList(startDate, endDate)), groupByPeriod, Lookup.ExactOrSmaller);
+
+                // Example: 250 g/kWh becomes 0.25 kg/kWh.
+                co2efactorsSerie = co2efactorsSerie / (1000); //From g/kWh to kg/kWh, because emission are stored as amount of grams (time area)
+                data.AverageCO2eFactor = co2efactorsSerie.Mean(); //Mean on a serie is the same as the average on the stored values
+                data.EmissonValues = ConvertToDataLogList(co2efactorsSerie);
+            }
+            catch (Exception ex)
+            {
+                // Any failure is logged and leaves data unchanged, so callers keep earlier values.
+                log.UnhandledException(ex, "LoadEmissionData");
+            }
+        }
+    }
+}
