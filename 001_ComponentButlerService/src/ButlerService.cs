@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Library.Data;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Threading;
 
 namespace Component.ButlerService
@@ -179,7 +179,7 @@ namespace Component.ButlerService
             // Values read from the XML file are overwritten below for every property this method
             // sets; only the remaining ones, such as proxy options and directories, come from the
             // file.
-            var butlerSettings = ServerButlerSettings.Load(@"LocalStorage\ButlerSettings.xml");
+            var butlerSettings = ServerButlerSettings.Load(@"LocalStorage/ButlerSettings.xml");
             butlerSettings.TerminalType = terminalType;
             butlerSettings.JobServerUrl = (serverURL.Contains("://") ? string.Empty : "http://") + serverURL + "/" + installationNumber + "/api/data/";
             butlerSettings.Installation = installationNumber;

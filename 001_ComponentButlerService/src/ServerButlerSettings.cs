@@ -111,7 +111,7 @@ namespace Component.ButlerService
         }
 
 
-        string _settingspath = @"LocalStorage\ButlerSettings.xml";
+        string _settingspath = @"LocalStorage/ButlerSettings.xml";
         public string Settingspath
         {
             get

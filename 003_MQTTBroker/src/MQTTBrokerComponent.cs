@@ -4,7 +4,7 @@ using ALNEVIO.RSProduction.Framework.UI.Model;
 using ALNEVIO.RSProduction.Utils;
 using Library.Data;
 using Library.MQTT;
-using Microsoft.Practices.Unity;
+using Unity;
 using MQTTnet;
 using MQTTnet.Protocol;
 using MQTTnet.Server;
@@ -61,12 +61,12 @@ namespace MQTTBroker
             };
         }
 
-        public static IMqttServer CurrentMQTTServer { get; set; }
+        public static MqttServer CurrentMQTTServer { get; set; }
 
         public void InitializeComponent(ISystemManager system, List<ComponentSetting> settings, long installationID)
         {
-            CurrentMQTTServer = new MqttFactory().CreateMqttServer();
             MqttServerOptions options = new MqttServerOptions();
+            CurrentMQTTServer = new MqttServerFactory().CreateMqttServer(options);
 
             int portNumber;
             if (!Int32.TryParse(settings.Where(x => x.Id == Guid.Parse("fb893f3c-d62f-43c9-8ba8-d7027e09d333")).Select(x => x.Value).FirstOrDefault(), out portNumber))
@@ -79,20 +79,21 @@ namespace MQTTBroker
             }
             system.Log.Information("MQTTBroker portnumber " + portNumber.ToString(), "MQTTBrokerComponent.InitializeComponent");
 
+            options.DefaultEndpointOptions.IsEnabled = true;
             options.DefaultEndpointOptions.Port = portNumber;
 
 
             MQTTManager.Current.MqttMessageAddedTrigger += Current_MqttMessageAddedTrigger;
-            CurrentMQTTServer.UseApplicationMessageReceivedHandler(e =>
+            CurrentMQTTServer.InterceptingPublishAsync += e =>
             {
                 try
                 {
                     if (string.IsNullOrWhiteSpace(e.ApplicationMessage.Topic))
                     {
-                        return;
+                        return Task.CompletedTask;
                     }
 
-                    string payload = Encoding.UTF8.GetString(e.ApplicationMessage.Payload ?? new byte[] { });
+                    string payload = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
 
                     SendMessage(e.ApplicationMessage);
                 }
@@ -100,7 +101,8 @@ namespace MQTTBroker
                 {
                     Environment.Log.UnhandledException(ex, "MQTTBrokerComponent");
                 }
-            });
+                return Task.CompletedTask;
+            };
 
             startMQTTServer = Task.Run(() =>
             {
@@ -109,7 +111,7 @@ namespace MQTTBroker
                     Thread.Sleep(10 * 1000);
                 }
 
-                CurrentMQTTServer.StartAsync(options);
+                CurrentMQTTServer.StartAsync();
             });
         }
 
@@ -126,7 +128,7 @@ namespace MQTTBroker
                     .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce)
                     .Build();
 
-                CurrentMQTTServer.PublishAsync(mqttMessage);
+                CurrentMQTTServer.InjectApplicationMessage(new InjectedMqttApplicationMessage(mqttMessage));
 
                 e.Message.Handled = true;
             }
@@ -198,7 +200,7 @@ namespace MQTTBroker
             MQTTMessage message = new MQTTMessage
             {
                 Topic = applicationMessage.Topic,
-                Payload = Encoding.UTF8.GetString(applicationMessage.Payload ?? new byte[] { }),
+                Payload = Encoding.UTF8.GetString(applicationMessage.Payload),
                 MessageCreated = RSDateTime.Now,
                 ExternalMessage = true,
             };

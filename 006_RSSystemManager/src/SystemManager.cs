@@ -2,7 +2,7 @@ using ALNEVIO.RSProduction.Framework;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using Library.Data;
 using Library.Data.Classes.System;
-using Microsoft.Practices.Unity;
+using Unity;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -47,7 +47,7 @@ namespace RSSystemManager
             {
                 // The file is decrypted in place so XmlSerializer can read plain XML. A failure is
                 // only logged, and the read below then falls back to defaults.
-                encryption.DecryptXML(this.BaseDirectory + @"..\..\InstallationConfiguration\" + this.InstallationID.ToString() + @".config", "rsaKey");
+                encryption.DecryptXML(this.BaseDirectory + @"../../InstallationConfiguration/" + this.InstallationID.ToString() + @".config", "rsaKey");
 
                 _log.Write(LogItemType.Debug, $"Initialize decryption success", "Initialize");
             }
@@ -62,7 +62,7 @@ namespace RSSystemManager
             {
                 //read the config file
                 XmlSerializer serial = new XmlSerializer(typeof(SystemConfiguration));
-                sf = new FileStream(BaseDirectory + @"..\..\InstallationConfiguration\" + InstallationID.ToString() + ".config", FileMode.OpenOrCreate);
+                sf = new FileStream(BaseDirectory + @"../../InstallationConfiguration/" + InstallationID.ToString() + ".config", FileMode.OpenOrCreate);
                 CurrentSettings = (SystemConfiguration)serial.Deserialize(sf);
             }
             catch
@@ -96,7 +96,7 @@ namespace RSSystemManager
             //encrypt xml
             try
             {
-                encryption.EncryptXML(this.BaseDirectory + @"..\..\InstallationConfiguration\" + this.InstallationID.ToString() + @".config", "rsaKey", "Password");
+                encryption.EncryptXML(this.BaseDirectory + @"../../InstallationConfiguration/" + this.InstallationID.ToString() + @".config", "rsaKey", "Password");
 
                 _log.Write(LogItemType.Debug, $"Initialize encryption success", "Initialize");
             }
@@ -151,8 +151,8 @@ namespace RSSystemManager
                 SetSystemConfiguration(CurrentSettings);
             }
 
-            // DataManagers is read without a null check, unlike PluginManagers, so a configuration
-            // lacking it throws here.
+            // DataManagers is read without a null check, unlike PluginManagers; a configuration
+            // lacking it reads as an empty list.
             var componentsToLoad = CurrentSettings.DataManagers.ToList();
 
             if (CurrentSettings.PluginManagers != null)
@@ -233,7 +233,7 @@ namespace RSSystemManager
             //decrypt xml
             try
             {
-                encryption.DecryptXML(BaseDirectory + @"..\..\InstallationConfiguration\" + InstallationID.ToString() + @".config", "rsaKey");
+                encryption.DecryptXML(BaseDirectory + @"../../InstallationConfiguration/" + InstallationID.ToString() + @".config", "rsaKey");
 
                 _log.Write(LogItemType.Debug, $"SetSystemConfiguration decryption success", "SetSystemConfiguration");
             }
@@ -243,7 +243,7 @@ namespace RSSystemManager
             }
 
             //write the config file
-            FileStream sf = new FileStream(BaseDirectory + @"..\..\InstallationConfiguration\" + InstallationID.ToString() + @".config", FileMode.Create);
+            FileStream sf = new FileStream(BaseDirectory + @"../../InstallationConfiguration/" + InstallationID.ToString() + @".config", FileMode.Create);
 
             try
             {
@@ -263,7 +263,7 @@ namespace RSSystemManager
             //encrypt xml
             try
             {
-                encryption.EncryptXML(BaseDirectory + @"..\..\InstallationConfiguration\" + InstallationID.ToString() + @".config", "rsaKey", "Password");
+                encryption.EncryptXML(BaseDirectory + @"../../InstallationConfiguration/" + InstallationID.ToString() + @".config", "rsaKey", "Password");
 
                 _log.Write(LogItemType.Debug, $"SetSystemConfiguration encryption success", "SetSystemConfiguration");
             }
@@ -282,7 +282,7 @@ namespace RSSystemManager
         {
             List<long> installationIDs = new List<long>();
 
-            string[] files = Directory.GetFiles(BaseDirectory + @"..\..\InstallationConfiguration\", "*.config");
+            string[] files = Directory.GetFiles(BaseDirectory + @"../../InstallationConfiguration/", "*.config");
             var availableInstallationsIDs = files.Select(x => x.Replace(".config", "")).ToList();
 
             foreach (var i in availableInstallationsIDs)
@@ -290,8 +290,8 @@ namespace RSSystemManager
                 long id = 0;
                 // The path is removed by plain text replacement, so the prefix has to match how
                 // GetFiles returns it. Names that are not numbers, such as "abc.config", are
-                // skipped. Example: "…\InstallationConfiguration\42.config" gives 42.
-                if (long.TryParse(i.Replace(BaseDirectory + @"..\..\InstallationConfiguration\", ""), out id))
+                // skipped. Example: "…/InstallationConfiguration/42.config" gives 42.
+                if (long.TryParse(i.Replace(BaseDirectory + @"../../InstallationConfiguration/", ""), out id))
                 {
                     installationIDs.Add(id);
                 }

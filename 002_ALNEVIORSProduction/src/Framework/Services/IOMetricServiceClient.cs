@@ -50,6 +50,8 @@ namespace ALNEVIO.RSProduction.Framework.Services
             this.environment = environment;
             this.messenger = messenger;
             this.queuePath = queuePath;
+            if (!string.IsNullOrEmpty(environment.Settings?.IOMetricApiUrl))
+                baseUri = new Uri(environment.Settings.IOMetricApiUrl);
 
             queueTimeout = TimeSpan.FromSeconds(30);
             // The worker waits 60000 ms between passes.

@@ -2,9 +2,6 @@ using System;
 using System.IO;
 using Library.Utils;
 using ALNEVIO.RSProduction.Framework.UI.Data;
-using System.Windows.Forms;
-using ALNEVIO.RSProduction.Framework.Events;
-using ALNEVIO.RSProduction.Framework.Core;
 using System.IO.Compression;
 
 namespace ALNEVIO.RSProduction.Framework.Services

@@ -18,7 +18,35 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
         private readonly ILog log;
 
         public PowerResults Data { get; }
-        
+
+        private readonly ALNEVIO.RSProduction.Framework.Services.IIOMetricServiceClient ioMetricClient;
+
+        public PowerCalculator(ALNEVIO.RSProduction.Framework.UI.Model.IEnvironment environment, ILog log, ALNEVIO.RSProduction.Framework.Services.IIOMetricServiceClient ioMetricClient)
+        {
+            this.environment = environment;
+            this.log = log;
+            this.ioMetricClient = ioMetricClient;
+            Data = new PowerResults();
+            powerSourceData = new ConcurrentBag<ProducingUnitPowerData>();
+        }
+
+        /// <summary>
+        /// Computes the period for the power sources of the data model: watts per window, their
+        /// energy (mean watts × window length in hours / 1000 kWh), price and emissions.
+        /// </summary>
+        public void LoadData(DateTime start, DateTime end, TimeSpan period, bool detailsEnabled, Action<IPowerCalculator> callback)
+        {
+            LoadWattData(start, end, environment.Model.GetItems(RSEntityTypes.RSPowerSource, true).Cast<IRSProxyItem>(), period);
+
+            foreach (var item in powerSourceData)
+                item.KiloWattHourValues = item.WattValues.Select(x => new DataLogValue(x.Time, x.Value * period.TotalHours / 1000)).ToList();
+
+            LoadPriceData(start, end, period);
+            LoadEmissionData(start, end, period);
+            CalculateAndPrepareEnergyData(start, end, period);
+            callback(this);
+        }
+
         private void LoadWattData(DateTime startDate, DateTime endDate, IEnumerable<IRSProxyItem> powerSources, TimeSpan groupByTime)
         {
             try

@@ -4,8 +4,6 @@ using ALNEVIO.RSProduction.Framework.Collections;
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Services;
-using ALNEVIO.RSProduction.Framework.Utils;
-using Library.DataProxy;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
@@ -240,6 +238,71 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                 data.TotalMaxWatt = Math.Round(Math.Max(tmpMaxWatt, maxWatt)); ;
             }
 
+        }
+
+        /// <summary>
+        /// A time as the queries write it: UTC, RFC 3339.
+        /// </summary>
+        private static string GetUTCString(DateTime time)
+        {
+            return time.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The values as a series ordered by time; of values at the same time the last counts.
+        /// </summary>
+        private static Series<DateTime, double> CreateTimeSerie(IEnumerable<DataLogValue> values)
+        {
+            var byTime = values.GroupBy(x => x.Time).OrderBy(x => x.Key).ToList();
+            return new Series<DateTime, double>(byTime.Select(x => x.Key), byTime.Select(x => x.Last().Value));
+        }
+
+        /// <summary>
+        /// Samples a series of values in force (such as factors or prices) at every multiple of the
+        /// period from its first to its last time: each sample is the value the lookup finds there.
+        /// </summary>
+        private static Series<DateTime, double> ResampleToTimePeriod(Series<DateTime, double> serie, TimeSpan period, Lookup lookup)
+        {
+            var samples = new List<DataLogValue>();
+            if (serie.IsEmpty)
+                return serie;
+            for (var time = Floor(serie.FirstKey(), period); time <= serie.LastKey(); time += period)
+            {
+                var value = serie.TryGet(time, lookup);
+                if (value.HasValue)
+                    samples.Add(new DataLogValue(time, value.Value));
+            }
+            return CreateTimeSerie(samples);
+        }
+
+        /// <summary>
+        /// Sums a series of amounts (such as kWh) per period: a value belongs to the period that
+        /// starts at or before it (ExactOrSmaller), else to the one that ends at or after it.
+        /// </summary>
+        private static Series<DateTime, double> ResampleToTimePeriod2(Series<DateTime, double> serie, TimeSpan period, Lookup lookup)
+        {
+            var sums = serie.Observations
+                .GroupBy(x => lookup == Lookup.ExactOrSmaller ? Floor(x.Key, period) : Floor(x.Key.AddTicks(period.Ticks - 1), period))
+                .Select(x => new DataLogValue(x.Key, x.Sum(y => y.Value)));
+            return CreateTimeSerie(sums);
+        }
+
+        private static DateTime Floor(DateTime time, TimeSpan period)
+        {
+            return new DateTime(time.Ticks - time.Ticks % period.Ticks, time.Kind);
+        }
+
+        private static List<DataLogValue> ConvertToDataLogList(Series<DateTime, double> serie)
+        {
+            return serie.Observations.Select(x => new DataLogValue(x.Key, x.Value)).ToList();
+        }
+
+        /// <summary>
+        /// Zero at the start and at the end: a series for a period without data.
+        /// </summary>
+        private static List<DataLogValue> CreateEmptyList(DateTime start, DateTime end)
+        {
+            return new List<DataLogValue> { new DataLogValue(start, 0), new DataLogValue(end, 0) };
         }
 
     }

@@ -10,6 +10,52 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 {
     public partial class PowerCalculator : IPowerCalculator
     {
+        private PowerResults data => Data;
+        private Series<DateTime, double> co2efactorsSerie;
+        private Series<DateTime, double> priceSerie;
+        private double lastEmissonBeforeWindow;
+        private double lastPriceBeforeWindow;
+        private readonly int daysToLookBack = 30;
+
+        /// <summary>
+        /// Loads the electricity prices of the delivery area as LoadEmissionData loads the
+        /// emission factors: the period's prices, and the last price before it.
+        /// </summary>
+        private void LoadPriceData(DateTime startDate, DateTime endDate, TimeSpan groupByPeriod)
+        {
+            try
+            {
+                string area = environment.Settings.EnergySettings.ElectricityDeliveryArea;
+                if (area == null)
+                    return;
+                area = area.Replace("\\", "\\\\").Replace("\"", "\\\"");
+
+                string filter = $@"|> filter(fn: (r) => r._measurement == ""Price"")
+|> filter(fn: (r) => r._field == ""Data"")
+|> filter(fn: (r) => r.ElectricityDeliveryArea == ""{area}"")";
+
+                DataLogResult prices = LoadAndDeserializeData($@"from(bucket: ""RSProductionEnergyCommon"")
+|> range(start: {GetUTCString(startDate.AddHours(-1))}, stop: {GetUTCString(endDate.AddHours(1))})
+" + filter).FirstOrDefault();
+
+                DataLogResult lastPrice = LoadAndDeserializeData($@"from(bucket: ""RSProductionEnergyCommon"")
+|> range(start: {GetUTCString(startDate.AddDays(-daysToLookBack))}, stop: {GetUTCString(startDate)})
+" + filter + "|> last()").FirstOrDefault();
+
+                lastPriceBeforeWindow = lastPrice != null && lastPrice.Values.Count > 0 ? lastPrice.Values[0].Value : 0;
+
+                List<DataLogValue> valueList = prices != null && prices.Values.Count > 0 ? new List<DataLogValue>(prices.Values) : CreateEmptyList(startDate, endDate);
+                if (valueList.Last().Time < endDate)
+                    valueList.Add(new DataLogValue(endDate, valueList.Last().Value));
+
+                priceSerie = ResampleToTimePeriod(CreateTimeSerie(valueList), groupByPeriod, Lookup.ExactOrSmaller);
+            }
+            catch (Exception ex)
+            {
+                log.UnhandledException(ex, "LoadPriceData");
+            }
+        }
+
         private void LoadEmissionData(DateTime startDate, DateTime endDate, TimeSpan groupByPeriod)
         {
             try

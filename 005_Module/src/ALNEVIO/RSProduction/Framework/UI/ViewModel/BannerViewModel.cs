@@ -2,7 +2,7 @@ using GalaSoft.MvvmLight.Command;
 using ALNEVIO.RSProduction.Framework.UI.Data;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using ALNEVIO.RSProduction.Framework.UI.Services;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,7 @@ using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using ALNEVIO.RSProduction.Utils.Time;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Windows.Media;
 
 namespace ALNEVIO.RSProduction.Framework.UI.ViewModel

@@ -4,7 +4,7 @@ using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
 using ALNEVIO.RSProduction.Framework.Scripting;
 using ALNEVIO.RSProduction.Framework.UI.Data;
 using ALNEVIO.RSProduction.Framework.UI.Model;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections;
 using System.Collections.Generic;

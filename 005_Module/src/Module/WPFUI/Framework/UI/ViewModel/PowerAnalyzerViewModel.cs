@@ -2,7 +2,7 @@ using GalaSoft.MvvmLight.Command;
 using ALNEVIO.RSProduction.Data.Client.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
 using ALNEVIO.RSProduction.Framework.UI.ViewModel;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Linq;
