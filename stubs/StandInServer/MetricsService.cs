@@ -39,7 +39,7 @@ namespace StandInServer
                         Bucket = bucket,
                         Measurement = measure["PhysicalQuantity"].ToString(),
                         Tags = measure["MetaData"]?.AsObject().Where(x => x.Value != null).ToDictionary(x => x.Key, x => x.Value.ToString()) ?? new Dictionary<string, string>(),
-                        Time = measure["Time"].GetValue<DateTimeOffset>().UtcDateTime,
+                        Time = DateTimeOffset.Parse(measure["Time"].ToString(), CultureInfo.InvariantCulture).UtcDateTime,
                         Value = measure["Value"].GetValue<double>()
                     });
         }
