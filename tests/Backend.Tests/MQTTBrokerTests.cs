@@ -1,6 +1,7 @@
 using ALNEVIO.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Infrastructure.License;
+using ALNEVIO.RSProduction.Framework.Services;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using Library.Data;
 using Library.MQTT;
@@ -93,6 +94,8 @@ namespace Backend.Tests
                 Assert.Contains(new DataModel(Path.GetFullPath("DataModel.json")).GetItems(Tag, false), x => x.Topic == "sensor/new" && x.Value == "off");
 
                 await client.PublishStringAsync("meter/power", "12,5");
+                var queue = environment.Container.Resolve<IIOMetricServiceClient>();
+                Assert.NotNull(TestHost.WaitFor(() => queue.GetDiskQueueSize() > 0 ? "" : null, 10));
                 environment.LicenseHandler.RSEnergyLicense = new RSEnergyLicense { APIKey = "test key" };
                 environment.Container.Resolve<IMessenger>().Send(new LicenseLoadedMessage());
                 var measures = TestHost.WaitFor(() => TestHost.StandIn.Metrics.Measures.Where(x => x.Bucket == "275001").ToList() is var list && list.Count > 0 ? list : null, 10);
