@@ -1,10 +1,10 @@
-using ALNEVIO.RSProduction.Client.Runtime.RSProduction.Framework.Data.Model;
 using ALNEVIO.RSProduction.Framework.Infrastructure;
 using ALNEVIO.RSProduction.Framework.Infrastructure.Threading;
 using ALNEVIO.RSProduction.Framework.Scripting;
 using ALNEVIO.RSProduction.Framework.UI.Data;
 using ALNEVIO.RSProduction.Framework.UI.Model;
 using Unity;
+using Unity.Resolution;
 using System;
 using System.Collections;
 using System.Collections.Generic;
