@@ -13,8 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Unity;
 using Xunit;
@@ -30,15 +28,6 @@ namespace Backend.Tests
             { ""ID"": ""d0000000-0000-4000-8000-000000000001"", ""Caption"": ""Meter"", ""PhysicalQuantity"": { ""Name"": ""Power"" } },
             { ""ID"": ""d0000000-0000-4000-8000-000000000002"", ""EntityTypeID"": ""47320308-7129-4614-909a-2299411ed8b1"",
               ""Topic"": ""meter/power"", ""Persist"": true, ""IOMetric"": { ""ID"": ""d0000000-0000-4000-8000-000000000001"" } } ]";
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         private static IEnvironment StartBroker(long installationId, string dataModel = "[]", params (Guid, string, string)[] settings)
         {
@@ -73,7 +62,7 @@ namespace Backend.Tests
         [Fact]
         public async Task Broker_updates_tags_stores_measures_and_publishes_program_messages()
         {
-            var port = FreePort();
+            var port = TestHost.FreePort();
             var environment = StartBroker(275001, DataModel, (TestHost.Mqtt, PortSetting, port.ToString()));
             try
             {
@@ -114,7 +103,7 @@ namespace Backend.Tests
         [Fact]
         public async Task Broker_port_comes_from_the_installation_without_a_setting()
         {
-            var port = FreePort();
+            var port = TestHost.FreePort();
             StartBroker(270000 + port);
             try
             {

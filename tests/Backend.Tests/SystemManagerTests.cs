@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml.Serialization;
@@ -56,16 +57,13 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void Host_starts_the_sample_installation_and_its_components()
+        public async Task Host_starts_the_sample_installation_and_its_components()
         {
             var root = Directory.CreateTempSubdirectory("rs").FullName;
             CopyDirectory(Path.Combine(AppContext.BaseDirectory, "../../../../../sample"), root);
             var baseDirectory = Path.Combine(root, "Installation/271883/");
             var configPath = TestHost.ConfigPath(baseDirectory, 271883);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = TestHost.FreePort();
             File.WriteAllText(configPath, File.ReadAllText(configPath).Replace("127.0.0.1:5080", TestHost.Url).Replace(">1883<", $">{port}<"));
             File.WriteAllText(baseDirectory + "Settings.json", File.ReadAllText(baseDirectory + "Settings.json").Replace("http://127.0.0.1:5080", TestHost.Url));
 
@@ -78,7 +76,7 @@ namespace Backend.Tests
             }
             finally
             {
-                MQTTBrokerComponent.CurrentMQTTServer.StopAsync(new MqttServerStopOptions()).Wait();
+                await MQTTBrokerComponent.CurrentMQTTServer.StopAsync(new MqttServerStopOptions());
             }
         }
 

@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Xml.Serialization;
 
@@ -73,6 +75,15 @@ namespace Backend.Tests
                 PluginManagers = components.ToList(),
                 ComponentSettings = settings.Select(x => new ComponentSetting { ComponentID = x.Component, Id = new Guid(x.Id), Value = x.Value }).ToList()
             };
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static T WaitFor<T>(Func<T> value, int seconds = 45) where T : class
