@@ -263,9 +263,9 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
         /// </summary>
         private static Series<DateTime, double> ResampleToTimePeriod(Series<DateTime, double> serie, TimeSpan period, Lookup lookup)
         {
-            var samples = new List<DataLogValue>();
             if (serie.IsEmpty)
                 return serie;
+            var samples = new List<DataLogValue>();
             for (var time = Floor(serie.FirstKey(), period); time <= serie.LastKey(); time += period)
             {
                 var value = serie.TryGet(time, lookup);
