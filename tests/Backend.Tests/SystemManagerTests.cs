@@ -71,6 +71,7 @@ namespace Backend.Tests
             try
             {
                 Assert.DoesNotContain("<Password>", File.ReadAllText(configPath));
+                Assert.Contains("MQTTBroker portnumber " + port, File.ReadAllText(baseDirectory + "LocalStorage/logs/271883.log"));
                 Assert.NotNull(TestHost.WaitFor(() => Connects(port) ? "" : null));
                 Assert.NotNull(TestHost.WaitFor(() => TestHost.StandIn.Data.Items("271883").FirstOrDefault(x => x["ComputerName"]?.ToString() == System.Environment.MachineName)));
             }
