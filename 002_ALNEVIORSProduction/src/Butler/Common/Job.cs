@@ -6,7 +6,6 @@ namespace ALNEVIO.RSProduction.Butler.Common
     public static class RSEntityTypes
     {
         public static readonly Guid Butler = new Guid("0d9c3c7e-6a51-4b8f-9f55-1f8a7e2c4b61");
-        public static readonly Guid ButlerJob = new Guid("8a4e2f10-3b7d-4c9e-a1f2-6d5b9c0e7a32");
         public static readonly Guid ButlerJobDescription = new Guid("c6f1d8b2-94a3-4e7f-b0c5-2a9e8d3f1b47");
     }
 

@@ -57,6 +57,5 @@ namespace ALNEVIO.RSProduction.Framework.UI.Model
     {
         public long InstallationID { get; set; }
         public System.Guid ID { get; set; }
-        public string Caption { get; set; }
     }
 }
