@@ -31,9 +31,15 @@ namespace StandInServer
         }
 
         /// <summary>
-        /// The installation's items; they change as the service works.
+        /// A copy of the installation's items.
         /// </summary>
         public List<JsonObject> Items(string installation)
+        {
+            lock (installations)
+                return Live(installation).Select(x => (JsonObject)x.DeepClone()).ToList();
+        }
+
+        private List<JsonObject> Live(string installation)
         {
             lock (installations)
             {
@@ -57,7 +63,7 @@ namespace StandInServer
         /// </summary>
         public JsonNode Save(string installation, JsonObject item)
         {
-            var items = Items(installation);
+            var items = Live(installation);
             lock (installations)
             {
                 item["ID"] ??= Guid.NewGuid().ToString();
@@ -105,7 +111,7 @@ namespace StandInServer
 
         private JsonArray Select(string installation, Func<JsonObject, bool> predicate)
         {
-            var items = Items(installation);
+            var items = Live(installation);
             lock (installations)
                 return new JsonArray(items.Where(predicate).Select(x => x.DeepClone()).ToArray());
         }

@@ -28,13 +28,21 @@ namespace StandInServer
         private static readonly Regex Where = new Regex(@"^filter\(fn:\s*\(r\)\s*=>\s*r\.(\w+)\s*==\s*""((?:[^""\\]|\\.)*)""\)$");
         private static readonly Regex Window = new Regex(@"^aggregateWindow\(every:\s*(\d+)([smhd]),\s*fn:\s*(mean|max|last)\)$");
 
-        public List<Measure> Measures { get; } = new List<Measure>();
+        private readonly List<Measure> measures = new List<Measure>();
+
+        /// <summary>
+        /// A copy of the stored measures.
+        /// </summary>
+        public List<Measure> Measures
+        {
+            get { lock (measures) return measures.ToList(); }
+        }
 
         public void Add(string bucket, JsonArray measures)
         {
-            lock (Measures)
+            lock (this.measures)
                 foreach (var measure in measures)
-                    Measures.Add(new Measure
+                    this.measures.Add(new Measure
                     {
                         Bucket = bucket,
                         Measurement = measure["PhysicalQuantity"].ToString(),
@@ -55,8 +63,8 @@ namespace StandInServer
                 return null;
 
             List<Measure> selected;
-            lock (Measures)
-                selected = Measures.Where(x => x.Bucket == Unescape(from.Groups[1].Value)).ToList();
+            lock (measures)
+                selected = measures.Where(x => x.Bucket == Unescape(from.Groups[1].Value)).ToList();
             var steps = new List<Func<List<(DateTime Time, double Value)>, List<(DateTime, double)>>>();
 
             foreach (var stage in stages.Skip(1))

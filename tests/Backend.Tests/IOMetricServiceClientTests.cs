@@ -36,11 +36,8 @@ namespace Backend.Tests
 
         private static List<StandInServer.MetricsService.Measure> Posted(string bucket, int count)
         {
-            lock (TestHost.StandIn.Metrics.Measures)
-            {
-                var measures = TestHost.StandIn.Metrics.Measures.Where(x => x.Bucket == bucket).ToList();
-                return measures.Count == count ? measures : null;
-            }
+            var measures = TestHost.StandIn.Metrics.Measures.Where(x => x.Bucket == bucket).ToList();
+            return measures.Count == count ? measures : null;
         }
 
         [Fact]

@@ -78,13 +78,13 @@ namespace Backend.Tests
 
                 await client.PublishStringAsync("sensor/new", "on");
                 await client.PublishStringAsync("sensor/new", "off");
-                Assert.NotNull(TestHost.WaitFor(() => environment.Model.GetItems(Tag, true).FirstOrDefault(x => x.Topic == "sensor/new" && x.Value == "off"), 10));
+                Assert.NotNull(TestHost.WaitFor(() => environment.Model.GetItems(Tag, false).FirstOrDefault(x => x.Topic == "sensor/new" && x.Value == "off"), 10));
                 Assert.Single(environment.Model.GetItems(Tag, true), x => x.Topic == "sensor/new");
-                Assert.Contains(new DataModel(Path.GetFullPath("DataModel.json")).GetItems(Tag, false), x => x.Topic == "sensor/new" && x.Value == "off");
 
                 await client.PublishStringAsync("meter/power", "12,5");
                 var queue = environment.Container.Resolve<IIOMetricServiceClient>();
                 Assert.NotNull(TestHost.WaitFor(() => queue.GetDiskQueueSize() > 0 ? "" : null, 10));
+                Assert.Contains(new DataModel(Path.GetFullPath("DataModel.json")).GetItems(Tag, false), x => x.Topic == "sensor/new" && x.Value == "off");
                 environment.LicenseHandler.RSEnergyLicense = new RSEnergyLicense { APIKey = "test key" };
                 environment.Container.Resolve<IMessenger>().Send(new LicenseLoadedMessage());
                 var measures = TestHost.WaitFor(() => TestHost.StandIn.Metrics.Measures.Where(x => x.Bucket == "275001").ToList() is var list && list.Count > 0 ? list : null, 10);
