@@ -62,9 +62,10 @@ namespace StandInServer
             if (!from.Success)
                 return null;
 
+            var bucket = Unescape(from.Groups[1].Value);
             List<Measure> selected;
             lock (measures)
-                selected = measures.Where(x => x.Bucket == Unescape(from.Groups[1].Value)).ToList();
+                selected = measures.Where(x => x.Bucket == bucket).ToList();
             var steps = new List<Func<List<(DateTime Time, double Value)>, List<(DateTime, double)>>>();
 
             foreach (var stage in stages.Skip(1))
