@@ -27,7 +27,7 @@ namespace Backend.Tests
             Program.Start(baseDirectory, 272001, new List<IComponent> { new ButlerService() });
 
             var done = TestHost.WaitFor(() => Item("272001", "a1000000-0000-4000-8000-000000000011"));
-            Assert.Equal("3", done["Result"].ToString());
+            Assert.Equal("3", done["Result"]?.ToString());
             Assert.True(done["Succeeded"].GetValue<bool>());
             var failed = TestHost.WaitFor(() => Item("272001", "a1000000-0000-4000-8000-000000000012"));
             Assert.False(failed["Succeeded"].GetValue<bool>());

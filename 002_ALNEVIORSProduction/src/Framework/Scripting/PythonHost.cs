@@ -13,7 +13,8 @@ namespace ALNEVIO.RSProduction.Framework.Scripting
 
     /// <summary>
     /// The program's Python engine (IronPython), with System.Linq loaded so that scripts can
-    /// import its extensions.
+    /// import its extensions, and the program's own assembly so that they can import its
+    /// namespaces.
     /// </summary>
     public class PythonHost : IPythonHost
     {
@@ -23,6 +24,7 @@ namespace ALNEVIO.RSProduction.Framework.Scripting
         {
             engine = Python.CreateEngine();
             engine.Runtime.LoadAssembly(typeof(Enumerable).Assembly);
+            engine.Runtime.LoadAssembly(typeof(PythonHost).Assembly);
         }
 
         public ScriptScope CreateConsoleScope()

@@ -11,7 +11,8 @@ namespace Module.WPFUI
     /// <summary>
     /// The module's start: the client program that loads the module registers with this the
     /// module's views and the services its view models resolve. The client program registers its
-    /// own environment, messenger, log, local data store and data store.
+    /// own environment, messenger, log, local data store, data store and the IO-metric client
+    /// (IIOMetricServiceClient) that PowerCalculator needs.
     /// </summary>
     public static class ModuleRegistration
     {
