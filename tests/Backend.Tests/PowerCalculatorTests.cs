@@ -67,8 +67,9 @@ namespace Backend.Tests
         [Fact]
         public void Units_sharing_a_metric_get_their_energy_cost_emissions_and_peak()
         {
-            Common("CO2e", "CountryName", "Testland", (15, 100), (75, 300));
-            Common("Price", "ElectricityDeliveryArea", "T1", (15, 2.0));
+            // Readings before the period set no energy of their own.
+            Common("CO2e", "CountryName", "Testland", (-15, 400), (15, 100), (75, 300));
+            Common("Price", "ElectricityDeliveryArea", "T1", (-30, 5.0), (15, 2.0));
             var container = Installation(276001, @"{ ""EmissionLocation"": { ""CountryName"": ""Testland"" }, ""ElectricityDeliveryArea"": ""T1"" }");
 
             var data = Load(container, Start);
@@ -88,7 +89,7 @@ namespace Backend.Tests
             Assert.Equal(4.0, data.TotalCost);
             Assert.Equal(0.4, data.TotalCO2e, 6);
             Assert.Equal(1000, data.TotalMaxWatt);
-            Assert.Equal(0.2, data.AverageCO2eFactor, 6);
+            Assert.Equal(0.24, data.AverageCO2eFactor, 6);
             Assert.Equal(2.0, data.TotalWattHourValuesPerHour.Sum(x => x.Value), 6);
         }
 

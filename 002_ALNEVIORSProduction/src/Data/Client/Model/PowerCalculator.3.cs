@@ -145,8 +145,9 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                 try
                 {
                     // Backward fill gives each row without a price the next later price in the
-                    // series, and the second fill covers rows after the last price. If the frame
-                    // build fails, the total cost for this unit is the sum of an empty series.
+                    // series, and the second fill covers rows after the last price. Only the
+                    // price column is used filled: the kWh are the unit's own readings. If the
+                    // frame build fails, the total cost for this unit is the sum of an empty series.
                     calculatedPriceEnergy = Frame.FromColumns(new List<Series<DateTime, double>>()
                         {
                             totalKwattHourValuesSerie,
@@ -154,11 +155,11 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                         })
                         .FillMissing(Direction.Backward)
                         .FillMissing(lastPriceBeforeWindow);
-                    // Both columns come from the same frame, so the product is aligned row by row;
-                    // a row keeps the reading's own price, or the next later price, or
-                    // lastPriceBeforeWindow if no later price exists. Example: 2 kWh at price 0.5
-                    // gives 1.0.
-                    totalPriceEnergySerie = calculatedPriceEnergy.GetColumn<double>(0)*calculatedPriceEnergy.GetColumn<double>(1);
+                    // The product is aligned by time and has a value only at the readings; each
+                    // reading takes its row's price: its own, or the next later price, or
+                    // lastPriceBeforeWindow if no later price exists. Rows of prices alone, such
+                    // as those before the period, add nothing. Example: 2 kWh at price 0.5 gives 1.0.
+                    totalPriceEnergySerie = totalKwattHourValuesSerie * calculatedPriceEnergy.GetColumn<double>(1);
                 }
                 catch (Exception e)
                 {
@@ -175,8 +176,8 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                                                     .FillMissing(lastEmissonBeforeWindow);
                     // Same alignment as for price: each reading is multiplied by the emission
                     // factor in force for its row, for example 2 kWh with a factor of 0.1 gives
-                    // 0.2 CO2e.
-                    totalEmissionEnergySerie = calculatedEmissionEnergy.GetColumn<double>(0) * calculatedEmissionEnergy.GetColumn<double>(1);
+                    // 0.2 CO2e; rows of factors alone add nothing.
+                    totalEmissionEnergySerie = totalKwattHourValuesSerie * calculatedEmissionEnergy.GetColumn<double>(1);
                 }
                 catch (Exception e)
                 {
