@@ -94,6 +94,22 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void Readings_take_the_price_and_factor_in_force_also_before_the_first_one_in_the_period()
+        {
+            // The first of each lies before the fetched range (an hour before Start), so it is
+            // the value in force before the period; the second changes it after the fourth reading.
+            Common("CO2e", "CountryName", "Changeland", (-90, 400), (65, 200));
+            Common("Price", "ElectricityDeliveryArea", "T2", (-90, 4.0), (65, 2.0));
+            var container = Installation(276003, @"{ ""EmissionLocation"": { ""CountryName"": ""Changeland"" }, ""ElectricityDeliveryArea"": ""T2"" }");
+
+            var data = Load(container, Start);
+
+            Assert.Equal(2.0, data.TotalkWh);
+            Assert.Equal(6.0, data.TotalCost);
+            Assert.Equal(0.6, data.TotalCO2e, 6);
+        }
+
+        [Fact]
         public void Without_emission_location_or_data_the_totals_stay_empty()
         {
             var container = Installation(276002, "{}");

@@ -106,8 +106,8 @@ namespace ALNEVIO.RSProduction.Framework.Infrastructure
                         int index = 0;
                         // Parameters are matched by the first id in their method link field, so a
                         // parameter record with an empty link list gets Guid.Empty and never
-                        // matches a real method id.
-                        var methodParameters = methodParameterDefinitions.Where(p => ((List<Guid>)p.FieldData[RSEntityTypes.RSMethodParameterDefinition_MethodDefinition].DataValue).FirstOrDefault() == methodDefintion.ID).ToList();
+                        // matches a real method id; one without a link list matches no method.
+                        var methodParameters = methodParameterDefinitions.Where(p => p.FieldData.ContainsKey(RSEntityTypes.RSMethodParameterDefinition_MethodDefinition) && (p.FieldData[RSEntityTypes.RSMethodParameterDefinition_MethodDefinition].DataValue as List<Guid>)?.FirstOrDefault() == methodDefintion.ID).ToList();
                         foreach (RSEntity parameterDefinition in methodParameters)
                         {
                             var dataType = ((List<Guid>)parameterDefinition.FieldData[RSEntityTypes.RSMethodParameterDefinition_DataType].DataValue).FirstOrDefault();

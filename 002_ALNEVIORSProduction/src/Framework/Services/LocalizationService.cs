@@ -91,12 +91,12 @@ namespace ALNEVIO.RSProduction.Framework.Services
 
             string localizationPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Localization", "Localization.zip");
             IList<ZipArchiveEntry> content = null;
+            // The archive is disposed when this method ends, as its entries must remain readable
+            // through the loop below.
+            using ZipArchive archive = File.Exists(localizationPath) ? ZipFile.OpenRead(localizationPath) : null;
 
-            if (File.Exists(localizationPath))
+            if (archive != null)
             {
-                // The archive is not disposed, so the file stays open until collected; the entries
-                // must remain readable through the loop below.
-                ZipArchive archive = ZipFile.OpenRead(localizationPath);
                 content = archive.Entries;
             }
 
@@ -229,10 +229,9 @@ namespace ALNEVIO.RSProduction.Framework.Services
             {
                 currentLanguageExtentionCode = CurrentLanguage.Code;
 
-                // The "debug" language shows the bare key, before any null or empty check on the
-                // parameter.
+                // The "debug" language shows the bare key; a null parameter gives an empty string.
                 if (CurrentLanguage.Code == "debug")
-                    return parameter.Split(':').FirstOrDefault();
+                    return (parameter ?? "").Split(':').FirstOrDefault();
             }
 
             if (fallbackLanguage != null)
@@ -350,7 +349,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
 
                     // Only a section with text is accepted for the interface language; otherwise
                     // the search continues.
-                    if (splitted.Length > 1 && splitted[1] != null && splitted[1] != null)
+                    if (splitted.Length > 1 && !string.IsNullOrEmpty(splitted[1]))
                     {
                         found = splitted[1];
                         break;

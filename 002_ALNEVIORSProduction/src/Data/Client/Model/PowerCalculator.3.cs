@@ -144,8 +144,8 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                 // Beräkning av kostnad för energi. Firstinstant=current, lastvalue=last value of frame to first
                 try
                 {
-                    // Backward fill gives each row without a price the next later price in the
-                    // series, and the second fill covers rows after the last price. Only the
+                    // Forward fill gives each row without a price the price in force, the last
+                    // earlier one, and the second fill covers rows before the first price. Only the
                     // price column is used filled: the kWh are the unit's own readings. If the
                     // frame build fails, the total cost for this unit is the sum of an empty series.
                     calculatedPriceEnergy = Frame.FromColumns(new List<Series<DateTime, double>>()
@@ -153,11 +153,11 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                             totalKwattHourValuesSerie,
                             priceSerie
                         })
-                        .FillMissing(Direction.Backward)
+                        .FillMissing(Direction.Forward)
                         .FillMissing(lastPriceBeforeWindow);
                     // The product is aligned by time and has a value only at the readings; each
-                    // reading takes its row's price: its own, or the next later price, or
-                    // lastPriceBeforeWindow if no later price exists. Rows of prices alone, such
+                    // reading takes its row's price: its own, or the last earlier price, or
+                    // lastPriceBeforeWindow if no earlier price exists. Rows of prices alone, such
                     // as those before the period, add nothing. Example: 2 kWh at price 0.5 gives 1.0.
                     totalPriceEnergySerie = totalKwattHourValuesSerie * calculatedPriceEnergy.GetColumn<double>(1);
                 }
@@ -172,7 +172,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     // If this fails, the error is logged and the unit's total CO2e becomes the sum
                     // of an empty series.
                     calculatedEmissionEnergy = Frame.FromColumns(new List<Series<DateTime, double>>() {totalKwattHourValuesSerie, co2efactorsSerie})
-                                                    .FillMissing(Direction.Backward)
+                                                    .FillMissing(Direction.Forward)
                                                     .FillMissing(lastEmissonBeforeWindow);
                     // Same alignment as for price: each reading is multiplied by the emission
                     // factor in force for its row, for example 2 kWh with a factor of 0.1 gives

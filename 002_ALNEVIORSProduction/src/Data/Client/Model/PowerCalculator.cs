@@ -89,9 +89,10 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
                 DataLogResult lastEmissionResult = LoadAndDeserializeData(lastValueQuery).FirstOrDefault();
                 
-                // With no earlier reading the value before the period is 0.
+                // With no earlier reading the value before the period is 0; it is in kg/kWh like
+                // the factors below.
                 if (lastEmissionResult != null && lastEmissionResult.Values.Count() > 0)
-                    lastEmissonBeforeWindow = lastEmissionResult.Values.FirstOrDefault().Value;
+                    lastEmissonBeforeWindow = lastEmissionResult.Values.FirstOrDefault().Value / 1000;
                 else
                     lastEmissonBeforeWindow = 0;
 
