@@ -46,7 +46,8 @@ namespace RSSystemManager
             try
             {
                 // The file is decrypted in place so XmlSerializer can read plain XML. A failure is
-                // only logged, and the read below then falls back to defaults.
+                // logged; for an existing file it is thrown on, so that the configuration is
+                // neither read without its Password nor written over with defaults.
                 encryption.DecryptXML(this.BaseDirectory + @"../../InstallationConfiguration/" + this.InstallationID.ToString() + @".config", "rsaKey");
 
                 _log.Write(LogItemType.Debug, $"Initialize decryption success", "Initialize");
@@ -54,10 +55,12 @@ namespace RSSystemManager
             catch (Exception x)
             {
                 _log.Write(LogItemType.Critical, $"Initialize decryption failed | {x.ToString()}", "Initialize");
+                if (File.Exists(this.BaseDirectory + @"../../InstallationConfiguration/" + this.InstallationID.ToString() + @".config"))
+                    throw;
             }
 
             // When the file is missing, OpenOrCreate makes an empty file and Deserialize throws on
-            // it, so a missing file and an unreadable one both end in the defaults branch.
+            // it, so a missing file ends in the defaults branch.
             try
             {
                 //read the config file
@@ -226,10 +229,12 @@ namespace RSSystemManager
         }
 
         /// <summary>
-        /// The argument is not used; the current in-memory settings are what get written.
+        /// The given configuration becomes the current settings and is written.
         /// </summary>
         public void SetSystemConfiguration(SystemConfiguration configuration)
         {
+            CurrentSettings = configuration;
+
             //decrypt xml
             try
             {
@@ -242,22 +247,24 @@ namespace RSSystemManager
                 _log.Write(LogItemType.Critical, $"SetSystemConfiguration decryption failed | {x.ToString()}", "SetSystemConfiguration");
             }
 
-            //write the config file
-            FileStream sf = new FileStream(BaseDirectory + @"../../InstallationConfiguration/" + InstallationID.ToString() + @".config", FileMode.Create);
+            //write the config file, opened only once the settings are serialized, so a failure leaves it as it was
+            FileStream sf = null;
 
             try
             {
                 XmlSerializer serial = new XmlSerializer(typeof(SystemConfiguration));
-                serial.Serialize(sf, CurrentSettings);
-
+                var buffer = new MemoryStream();
+                serial.Serialize(buffer, CurrentSettings);
+                sf = new FileStream(BaseDirectory + @"../../InstallationConfiguration/" + InstallationID.ToString() + @".config", FileMode.Create);
+                buffer.WriteTo(sf);
             }
-            catch 
+            catch (Exception x)
             {
-
+                _log.Write(LogItemType.Critical, $"SetSystemConfiguration write failed | {x.ToString()}", "SetSystemConfiguration");
             }
             finally
             {
-                sf.Close();
+                sf?.Close();
             }
 
             //encrypt xml

@@ -30,6 +30,7 @@ namespace Backend.Tests
         {
             public static readonly Guid Id = new Guid("11111111-0000-4000-8000-000000000000");
             public List<ComponentSetting> Settings;
+            public string Default = "default";
             public Guid ComponentId => Id;
             public string ComponentCaption => "Recording";
             public string ComponentDescription => "";
@@ -40,7 +41,7 @@ namespace Backend.Tests
             public List<ComponentSetting> GetDefaultComponentSettings() => new List<ComponentSetting>
             {
                 new ComponentSetting { ComponentID = Id, Id = StoredId, Value = "default" },
-                new ComponentSetting { ComponentID = Id, Id = DefaultId, Value = "default" }
+                new ComponentSetting { ComponentID = Id, Id = DefaultId, Value = Default }
             };
         }
 
@@ -117,6 +118,20 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void A_configuration_that_fails_to_serialize_stays_as_stored()
+        {
+            var baseDirectory = TestHost.Installation(280005, TestHost.Config(new[] { RecordingComponent.Id }, (RecordingComponent.Id, StoredId.ToString(), "stored")));
+            var system = new SystemManager();
+            system.Initialize(baseDirectory, 280005);
+            // XML holds no control character, so writing the merged defaults fails.
+            system.InitializeComponents(new List<IComponent> { new RecordingComponent { Default = "bell\u0007" } });
+
+            system = new SystemManager();
+            system.Initialize(baseDirectory, 280005);
+            Assert.Equal("stored", system.GetSystemConfiguration().ComponentSettings.Single().Value);
+        }
+
+        [Fact]
         public void Available_installations_are_the_numeric_configuration_names()
         {
             var baseDirectory = TestHost.Installation(280003, new SystemConfiguration());
@@ -139,6 +154,21 @@ namespace Backend.Tests
             Assert.DoesNotContain("s3cret-word", text);
             Assert.Contains("EncryptedData", text);
             Assert.Equal("s3cret-word", system.GetSystemConfiguration().Password);
+            system = new SystemManager();
+            system.Initialize(baseDirectory, 280004);
+            Assert.Equal("s3cret-word", system.GetSystemConfiguration().Password);
+
+            // Under another user's application data the key differs: the start fails and writes nothing.
+            var dataHome = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            try
+            {
+                System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("data").FullName);
+                Assert.ThrowsAny<Exception>(() => new SystemManager().Initialize(baseDirectory, 280004));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            }
             system = new SystemManager();
             system.Initialize(baseDirectory, 280004);
             Assert.Equal("s3cret-word", system.GetSystemConfiguration().Password);
