@@ -6,6 +6,7 @@ using System.Net.NetworkInformation;
 using ALNEVIO.RSProduction.Butler.Common;
 using ALNEVIO.RSProduction.Utils.Net;
 using ALNEVIO.RSProduction.Utils.JSON;
+using Newtonsoft.Json;
 using PriroRia.Data;
 
 namespace PriroRia.Services
@@ -60,9 +61,9 @@ namespace PriroRia.Services
         {
             try
             {
-                // The JSON is built by string interpolation, so the butler name and the current
-                // UTC time go in without escaping.
-                var task = _dataService.CreateItem($@" {{""EntityTypeID"": ""{RSEntityTypes.Butler}"", ""ComputerName"":""{_settings.ButlerName}"", ""LastContact"":""{DateTime.UtcNow}""  }}");
+                // The JSON is serialized, so the butler name is escaped and the current UTC time
+                // is written in ISO 8601, whatever the machine's culture.
+                var task = _dataService.CreateItem(JsonConvert.SerializeObject(new { EntityTypeID = RSEntityTypes.Butler, ComputerName = _settings.ButlerName, LastContact = DateTime.UtcNow }));
                 // Wait throws if the task faults, and the catch below turns that into null. The
                 // IsCompleted check then only passes for a successful result.
                 task.Wait();
@@ -180,7 +181,7 @@ namespace PriroRia.Services
                     _settings.Installation,
                     EthernetHelpers.GetAllLocalIPv4(NetworkInterfaceType.Ethernet).FirstOrDefault() ??
                     EthernetHelpers.GetAllLocalIPv4(NetworkInterfaceType.Wireless80211).FirstOrDefault() ?? "n/a",
-                    DateTime.UtcNow.ToString(),
+                    DateTime.UtcNow.ToString("o"),
                     _settings.TerminalType,
                     _settings.Version,
                     _settings.WatchdogIsActive);
