@@ -25,6 +25,7 @@ namespace Module.WPFUI.Framework.UI.ViewModel
         private readonly IDispatcherHelper dispatcherHelper;
         private bool aboutToSendEvent;
         private DateTime loadTotalDate;
+        private IPowerCalculator loadingCalculator;
         private DateTime loadProductionDate;
         private DateTime loadWasteDate;
         private int view;
@@ -143,9 +144,8 @@ namespace Module.WPFUI.Framework.UI.ViewModel
             set
             {
                 selectedGroupByPeriod = value;
-                // Calculate runs directly, but it only reloads when the selection is newer than
-                // the last load.
-                Calculate();
+                // A new period is a new selection, so the data is loaded again grouped by it.
+                SendSelectionChangedEvent();
 
             }
         }
@@ -306,6 +306,7 @@ namespace Module.WPFUI.Framework.UI.ViewModel
                 call = () => { calculator.LoadData(selectedStartDate, selectedEndDate, GetPeriod(), DetailsEnabled, LoadTotalDone); };
             if (call != null)
             {
+                loadingCalculator = calculator;
                 IsBusy = true;
                 Task.Run(call);
             }
@@ -318,9 +319,12 @@ namespace Module.WPFUI.Framework.UI.ViewModel
         public void LoadTotalDone(IPowerCalculator calculator)
         {
             // All bound properties are updated on the UI thread; the finally block clears IsBusy
-            // even if reading the results throws.
+            // even if reading the results throws. A load that a newer one replaced is dropped, so
+            // it neither overwrites the newer results nor clears IsBusy while that one runs.
             dispatcherHelper.Invoke(() =>
             {
+                if (calculator != loadingCalculator)
+                    return;
                 try
                 {
                     // The stamp is taken at completion, so a selection changed while loading is
@@ -420,9 +424,10 @@ namespace Module.WPFUI.Framework.UI.ViewModel
             SetStatus((r <= MaxDetailInterval));
 
             // Resolution in minutes equals the range in whole days, rounded up and capped at 60.
-            // Example: 7.2 days gives 8-minute buckets, 90 days gives 60.
+            // Example: 7.2 days gives 8-minute buckets, 90 days gives 60. A chosen group-by
+            // period is used instead.
             var minutes = Math.Min(Math.Ceiling(r.TotalDays),60);
-            value = TimeSpan.FromMinutes(minutes);
+            value = selectedGroupByPeriod?.Period ?? TimeSpan.FromMinutes(minutes);
             return value;
         }
         /// <summary>
