@@ -128,7 +128,8 @@ namespace MQTTBroker
                     .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce)
                     .Build();
 
-                CurrentMQTTServer.InjectApplicationMessage(new InjectedMqttApplicationMessage(mqttMessage));
+                // Waited for, so a failed publish reaches the caller and the message stays unhandled.
+                CurrentMQTTServer.InjectApplicationMessage(new InjectedMqttApplicationMessage(mqttMessage)).Wait();
 
                 e.Message.Handled = true;
             }
