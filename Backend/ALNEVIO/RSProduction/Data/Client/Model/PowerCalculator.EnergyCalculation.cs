@@ -32,7 +32,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
     public partial class PowerCalculator : IPowerCalculator
     {
         /// <summary>
-        /// Metoden h€mtar data från server och deserialiserar denna.
+        /// Metoden hämtar data från server och deserialiserar denna.
         /// </summary>
         /// <param name="query">
         /// Exempelsträng för query:
@@ -101,7 +101,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
         private void CalculateAndPrepareEnergyData(DateTime start, DateTime end, TimeSpan period)
         {
             /* DATA CALCULATION PHASE */
-            double totalCost = 0, totalEmission = 0, totalAmountProduced = 0, totalMaxwatt = 0;
+            double totalCost = 0, totalEmission = 0, totalAmountProduced = 0;
             Series<DateTime, double> cumulatedProduction = null, cumulatedWatts = null;
 
             //För varje producentenhet summeras data och förutsatt att det finns data beräknas nödvändiga data
@@ -109,31 +109,28 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 
             foreach (var elem in group)
             {
-                var producingUnitList = new List<Series<DateTime, double>>();
-                var kwattHourList = new List<Series<DateTime, double>>();
+                var kiloWattHourList = new List<Series<DateTime, double>>();
+                var wattList = new List<Series<DateTime, double>>();
 
                 foreach (var collectedData in elem)
                 {
                     // Empty series are skipped so the frame only gets columns that hold data.
                     if (collectedData.KiloWattHourValues.Count > 0)
-                        producingUnitList.Add(CreateTimeSerie(collectedData.KiloWattHourValues));
+                        kiloWattHourList.Add(CreateTimeSerie(collectedData.KiloWattHourValues));
 
-                    // Watt series go into kwattHourList and kWh series into producingUnitList;
-                    // below, each list is paired with the matching total, so the two must not be
-                    // swapped.
                     if (collectedData.WattValues.Count > 0)
-                        kwattHourList.Add(CreateTimeSerie(collectedData.WattValues));
+                        wattList.Add(CreateTimeSerie(collectedData.WattValues));
                 }
 
                 // FillMissing(0.0) makes every timestamp seen in any series of the unit count as
                 // zero in the other series, so the row sums in SumColumns are taken over every
                 // timestamp.
-                var noMissingValuesKwattHourFrame = Frame.FromColumns(producingUnitList).FillMissing(0.0);
-                var noMissingValuesWattFrame = Frame.FromColumns(kwattHourList).FillMissing(0.0);
+                var noMissingValuesKwattHourFrame = Frame.FromColumns(kiloWattHourList).FillMissing(0.0);
+                var noMissingValuesWattFrame = Frame.FromColumns(wattList).FillMissing(0.0);
 
                 // Summamerar alla värden och sätter in dem i en serie
                 var totalKwattHourValuesSerie = SumColumns(noMissingValuesKwattHourFrame);
-                var totalWattHourValuesSerie = SumColumns(noMissingValuesWattFrame);
+                var totalWattValuesSerie = SumColumns(noMissingValuesWattFrame);
 
                 var calculatedPriceEnergy = Frame.CreateEmpty<DateTime, int>();
                 var totalPriceEnergySerie = new Series<DateTime, double>(new DateTime[0], new double[0]);
@@ -189,14 +186,14 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                         ProducingUnit = elem.Key,
                         MaxWatt = Math.Round(elem.Select(x => x.MaxWatt).Sum(), 2),
                         KiloWattHourValues = ConvertToDataLogList(totalKwattHourValuesSerie),
-                        WattValues = ConvertToDataLogList(totalWattHourValuesSerie),
-                        KiloWattHourValuesPerHour = ConvertToDataLogList(ResampleToTimePeriod2(totalKwattHourValuesSerie, TimeSpan.FromHours(1), Lookup.ExactOrSmaller)),
+                        WattValues = ConvertToDataLogList(totalWattValuesSerie),
+                        KiloWattHourValuesPerHour = ConvertToDataLogList(SumPerTimePeriod(totalKwattHourValuesSerie, TimeSpan.FromHours(1), Lookup.ExactOrSmaller)),
                         TotalkWh = Math.Round(totalKwattHourValuesSerie.Sum(), 2),
                         TotalCost = Math.Round(totalPriceEnergySerie.Sum(), 2),
                         TotalCO2e = Math.Round(totalEmissionEnergySerie.Sum(),2)
                     };
 
-                data.ProducingUnitData.Add(producerUnitPowerData);
+                Data.ProducingUnitData.Add(producerUnitPowerData);
 
                 // The overall totals are sums of the values already rounded per unit, so they can
                 // differ slightly from rounding the sum of the raw data.
@@ -210,33 +207,33 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     cumulatedProduction = cumulatedProduction + totalKwattHourValuesSerie;
 
                 if(cumulatedWatts == null)
-                    cumulatedWatts = totalWattHourValuesSerie;
+                    cumulatedWatts = totalWattValuesSerie;
                 else
-                    cumulatedWatts = cumulatedWatts + totalWattHourValuesSerie;
+                    cumulatedWatts = cumulatedWatts + totalWattValuesSerie;
             }
 
             // Sorting by caption only happens after all units have been added, so the order of the
             // grouping does not affect the result.
-            data.ProducingUnitData = data.ProducingUnitData.OrderBy(x => x.ProducingUnit.Caption).ToList();
+            Data.ProducingUnitData = Data.ProducingUnitData.OrderBy(x => x.ProducingUnit.Caption).ToList();
 
-            if (data.ProducingUnitData.Count > 0)
+            if (Data.ProducingUnitData.Count > 0)
             {
                 // cumulatedWatts is non-null here, because a unit is always added to
                 // ProducingUnitData in the loop when this branch runs.
                 var tmpMaxWatt = cumulatedWatts.Max();
-                var maxWatt = data.ProducingUnitData.Max(x => x.MaxWatt);
+                var maxWatt = Data.ProducingUnitData.Max(x => x.MaxWatt);
 
-                data.TotalWattHourValues = ConvertToDataLogList(cumulatedProduction);
-                data.TotalWattHourValuesPerHour = ConvertToDataLogList(ResampleToTimePeriod2(cumulatedProduction,
+                Data.TotalWattHourValues = ConvertToDataLogList(cumulatedProduction);
+                Data.TotalWattHourValuesPerHour = ConvertToDataLogList(SumPerTimePeriod(cumulatedProduction,
                     TimeSpan.FromHours(1), Lookup.ExactOrSmaller));
-                data.TotalCO2e = totalEmission;
-                data.TotalCost = totalCost;
-                data.TotalkWh = totalAmountProduced;
-                data.TotalWattValues = ConvertToDataLogList(cumulatedWatts);
+                Data.TotalCO2e = totalEmission;
+                Data.TotalCost = totalCost;
+                Data.TotalkWh = totalAmountProduced;
+                Data.TotalWattValues = ConvertToDataLogList(cumulatedWatts);
                 // The overall peak is the larger of two values: the highest summed watt value at
                 // one instant, and the largest MaxWatt of any single unit. It is rounded to a
                 // whole number, while unit values keep two decimals.
-                data.TotalMaxWatt = Math.Round(Math.Max(tmpMaxWatt, maxWatt)); ;
+                Data.TotalMaxWatt = Math.Round(Math.Max(tmpMaxWatt, maxWatt));
             }
 
         }
@@ -280,7 +277,7 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
         /// Sums a series of amounts (such as kWh) per period: a value belongs to the period that
         /// starts at or before it (ExactOrSmaller), else to the one that ends at or after it.
         /// </summary>
-        private static Series<DateTime, double> ResampleToTimePeriod2(Series<DateTime, double> serie, TimeSpan period, Lookup lookup)
+        private static Series<DateTime, double> SumPerTimePeriod(Series<DateTime, double> serie, TimeSpan period, Lookup lookup)
         {
             var sums = serie.Observations
                 .GroupBy(x => lookup == Lookup.ExactOrSmaller ? Floor(x.Key, period) : Floor(x.Key.AddTicks(period.Ticks - 1), period))

@@ -10,7 +10,6 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
 {
     public partial class PowerCalculator : IPowerCalculator
     {
-        private PowerResults data => Data;
         private Series<DateTime, double> co2efactorsSerie;
         private Series<DateTime, double> priceSerie;
         private double lastEmissonBeforeWindow;
@@ -60,10 +59,10 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
         {
             try
             {
-                if (((dynamic)environment.Settings).EnergySettings.EmissionLocation == null)
+                if (environment.Settings.EnergySettings.EmissionLocation == null)
                     return;
 
-                string country = ((dynamic)environment.Settings).EnergySettings.EmissionLocation.CountryName;
+                string country = environment.Settings.EnergySettings.EmissionLocation.CountryName;
                 // Backslashes are doubled before quotes are escaped, so the name cannot end the
                 // Flux string literal early; reversing the order would double the backslash added
                 // before each quote.
@@ -116,9 +115,9 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     co2efactorsSerie = ResampleToTimePeriod(CreateTimeSerie(CreateEmptyList(startDate, endDate)), groupByPeriod, Lookup.ExactOrSmaller);
 
                 // Example: 250 g/kWh becomes 0.25 kg/kWh.
-                co2efactorsSerie = co2efactorsSerie / (1000); //From g/kWh to kg/kWh, because emission are stored as amount of grams (time area)
-                data.AverageCO2eFactor = co2efactorsSerie.Mean(); //Mean on a serie is the same as the average on the stored values
-                data.EmissonValues = ConvertToDataLogList(co2efactorsSerie);
+                co2efactorsSerie = co2efactorsSerie / 1000; //From g/kWh to kg/kWh, because emission are stored as amount of grams (time area)
+                Data.AverageCO2eFactor = co2efactorsSerie.Mean(); //Mean on a serie is the same as the average on the stored values
+                Data.EmissonValues = ConvertToDataLogList(co2efactorsSerie);
             }
             catch (Exception ex)
             {

@@ -70,13 +70,13 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                     + "|> filter(fn: (r) => r._field == \"Data\")\n"
                     + "|> max()";
                 
-                var wattSources = LoadAndDeserializeData(maxquery);
+                var maxSeries = LoadAndDeserializeData(maxquery);
 
                 // Several units may share one metric; each gets its own scaled copy of that
                 // metric's series.
-                foreach (dynamic watts in powerSources)
+                foreach (dynamic powerSource in powerSources)
                 {
-                    var iometric = watts.Metric;
+                    var iometric = powerSource.Metric;
                     var iowattdata = values.Where(x => x.Tags.ContainsKey("Metric") && x.Tags["Metric"] == iometric.ID.ToString());
 
                     foreach (var data in iowattdata)
@@ -84,18 +84,18 @@ namespace ALNEVIO.RSProduction.Data.Client.Model
                         // Distribution is stored in thousandths; 500 becomes 0.5. The dynamic
                         // operand keeps this off integer division only if Distribution is not an
                         // integer type.
-                        double distribution = watts.Distribution / 1000;
+                        double distribution = powerSource.Distribution / 1000;
 
-                        ProducingUnitPowerData item = new ProducingUnitPowerData { ProducingUnit = watts.ProducingUnit };
+                        ProducingUnitPowerData item = new ProducingUnitPowerData { ProducingUnit = powerSource.ProducingUnit };
 
                         // The max query returns one series per metric tag; this peak is matched to
                         // the unit by the same Metric tag as its averaged series.
-                        var wattsources = wattSources.FirstOrDefault(x => x.Tags.ContainsKey("Metric") && x.Tags["Metric"] == iometric.ID.ToString());
+                        var metricMax = maxSeries.FirstOrDefault(x => x.Tags.ContainsKey("Metric") && x.Tags["Metric"] == iometric.ID.ToString());
 
                         // A metric with no readings in the range leaves MaxWatt at its default
                         // rather than failing.
-                        if (wattsources != null && wattsources.Values.Count() > 0)
-                            item.MaxWatt = wattsources.Values.First().Value * distribution;
+                        if (metricMax != null && metricMax.Values.Count() > 0)
+                            item.MaxWatt = metricMax.Values.First().Value * distribution;
 
                         foreach (var value in data.Values)
                         {
