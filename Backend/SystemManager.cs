@@ -138,19 +138,18 @@ namespace RSSystemManager
         {
             AvailableComponents = components;
 
-            List<ComponentSetting> newSettings = components.SelectMany(x => x.GetDefaultComponentSettings()).ToList();
+            List<ComponentSetting> defaultSettings = components.SelectMany(x => x.GetDefaultComponentSettings()).ToList();
 
             //this variable holds the default settings that already exist in the configuration
-            List<ComponentSetting> currentSettings = newSettings.Join(CurrentSettings.ComponentSettings, c => c.Id, n => n.Id, (c, n) => c).ToList();
-            // Despite the name, these are default settings whose Id is not yet in the
-            // configuration, so a component added since the last save gets its defaults appended
-            // while values already stored are kept.
-            List<ComponentSetting> oldSettings = newSettings.Except(currentSettings).ToList();
+            List<ComponentSetting> storedSettings = defaultSettings.Join(CurrentSettings.ComponentSettings, c => c.Id, n => n.Id, (c, n) => c).ToList();
+            // Default settings whose Id is not yet in the configuration: a component added since
+            // the last save gets its defaults appended, while values already stored are kept.
+            List<ComponentSetting> missingSettings = defaultSettings.Except(storedSettings).ToList();
 
             //Do we have any new components
-            if (oldSettings.Count() > 0)
+            if (missingSettings.Count() > 0)
             {
-                CurrentSettings.ComponentSettings.AddRange(oldSettings);
+                CurrentSettings.ComponentSettings.AddRange(missingSettings);
                 SetSystemConfiguration(CurrentSettings);
             }
 
@@ -161,14 +160,9 @@ namespace RSSystemManager
             if (CurrentSettings.PluginManagers != null)
                 componentsToLoad.AddRange(CurrentSettings.PluginManagers);
 
-            var cachemanager = CurrentSettings.CacheManager;
-            componentsToLoad.Add(cachemanager);
-
-            var userManager = CurrentSettings.UserManager;
-            componentsToLoad.Add(userManager);
-
-            var dbConnector = CurrentSettings.DataStore;
-            componentsToLoad.Add(dbConnector);
+            componentsToLoad.Add(CurrentSettings.CacheManager);
+            componentsToLoad.Add(CurrentSettings.UserManager);
+            componentsToLoad.Add(CurrentSettings.DataStore);
             //load the ServerClient Id
             componentsToLoad.Add(new Guid("66ded596-fcee-4762-9258-09769d567a99"));
             // Only components whose ComponentId appears in the configured list are started; a

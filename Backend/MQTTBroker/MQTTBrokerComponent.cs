@@ -93,8 +93,6 @@ namespace MQTTBroker
                         return Task.CompletedTask;
                     }
 
-                    string payload = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
-
                     SendMessage(e.ApplicationMessage);
                 }
                 catch (Exception ex)

@@ -417,18 +417,16 @@ namespace Module.WPFUI.Framework.UI.ViewModel
 
         private TimeSpan GetPeriod()
         {
-            TimeSpan value = TimeSpan.FromDays(1);
-            TimeSpan r = (TimeSpan)(selectedEndDate - selectedStartDate);
+            TimeSpan r = selectedEndDate - selectedStartDate;
             // Side effect: detail views are enabled or blurred here, so every Calculate call
             // refreshes that state before loading.
-            SetStatus((r <= MaxDetailInterval));
+            SetStatus(r <= MaxDetailInterval);
 
             // Resolution in minutes equals the range in whole days, rounded up and capped at 60.
             // Example: 7.2 days gives 8-minute buckets, 90 days gives 60. A chosen group-by
             // period is used instead.
             var minutes = Math.Min(Math.Ceiling(r.TotalDays),60);
-            value = selectedGroupByPeriod?.Period ?? TimeSpan.FromMinutes(minutes);
-            return value;
+            return selectedGroupByPeriod?.Period ?? TimeSpan.FromMinutes(minutes);
         }
         /// <summary>
         /// Skickas alltid en 2:a gång pga min/max spread och automatik av vy

@@ -322,8 +322,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
                 {
                     // This is an estimate. Opening a session is not required to read it, but it
                     // still goes through the lock wait.
-                    var size = queue.EstimatedCountOfItemsInQueue;
-                    return size;
+                    return queue.EstimatedCountOfItemsInQueue;
                 }
             }
         }
