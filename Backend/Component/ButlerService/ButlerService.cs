@@ -186,7 +186,7 @@ namespace Component.ButlerService
             butlerSettings.ButlerName = butlerName;
             // A missing setting falls back to "", which int.Parse rejects, so each of these three
             // delays must be present in the settings list or initialization throws.
-            butlerSettings.CheckForJobDelay = int.Parse(settings.Where(x => x.Id == (CHECKFORJOBDELAY_GUID)).Select(x => x.Value).FirstOrDefault() ?? "");
+            butlerSettings.CheckForJobDelay = int.Parse(settings.Where(x => x.Id == CHECKFORJOBDELAY_GUID).Select(x => x.Value).FirstOrDefault() ?? "");
             butlerSettings.TryConnectButlerDelay = int.Parse(settings.Where(x => x.Id == TRYCONNECTBUTLERDELAY_GUID).Select(x => x.Value).FirstOrDefault() ?? "");
             butlerSettings.TimeBetweenAliveMessages = int.Parse(settings.Where(x => x.Id == TIMEBETWEENALIVEMESSAGES_GUID).Select(x => x.Value).FirstOrDefault() ?? "");
             // ForwardProxyCredentials alone has a usable fallback; a missing entry means false.

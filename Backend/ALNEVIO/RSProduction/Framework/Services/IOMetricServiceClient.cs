@@ -219,9 +219,9 @@ namespace ALNEVIO.RSProduction.Framework.Services
                     "?token=" + apiToken +
                     "&query=" + query;
 
-                using (HttpClient request = GetClient())
+                using (HttpClient client = GetClient())
                 {
-                    var response = await request.GetAsync(requestUrl);
+                    var response = await client.GetAsync(requestUrl);
                     HandleResponseCode(response);
                     LogInformation("Executed query with success");
                     LogInformation(" - using request: GetMeasures?query=" + query);

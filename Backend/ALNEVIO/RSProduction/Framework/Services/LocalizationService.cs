@@ -279,7 +279,7 @@ namespace ALNEVIO.RSProduction.Framework.Services
 
                         string[] allExceptKeyObjectsplitted = allExceptKeyObject.Split('|');
 
-                        string containsFallbackLanguage = null;
+                        string fallbackResult = null;
 
                         // Pairs are read as code|text, so "NAME:de-DE|Name|en-EN|Name" yields
                         // de-DE→"Name" and en-EN→"Name". An odd count makes i + 1 run past the
@@ -304,11 +304,11 @@ namespace ALNEVIO.RSProduction.Framework.Services
                                 if (allExceptKeyObjectsplitted[i] == currentLanguageExtentionCode)
                                     return theResult;
                                 if (allExceptKeyObjectsplitted[i] == currentLanguageExtentionCodeAlt)
-                                    containsFallbackLanguage = theResult;
+                                    fallbackResult = theResult;
                             }
                         }
-                        if (containsFallbackLanguage != null)
-                            return containsFallbackLanguage;
+                        if (fallbackResult != null)
+                            return fallbackResult;
                     }
                     catch (Exception ex)
                     {
